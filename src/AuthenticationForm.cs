@@ -16,7 +16,7 @@ namespace CyviRel.SharedLocations
 		/// {0} takes the client ID as given. The redirect URI here must match the prefix tested in
 		/// webBrowser_Navigated, because that match is how the end of sign-in is detected.
 		/// </summary>
-		private string uriTemplate = "https://login.live.com/oauth20_authorize.srf?client_id={0}&redirect_uri=https://login.live.com/oauth20_desktop.srf&response_type=code&scope=wl.skydrive_update,wl.offline_access";
+		private string uriTemplate = SkyDriveAPI.LoginUrl + "/oauth20_authorize.srf?client_id={0}&redirect_uri=" + SkyDriveAPI.LoginUrl + "/oauth20_desktop.srf&response_type=code&scope=wl.skydrive_update,wl.offline_access";
 
 		public string RefreshToken
 		{
@@ -48,7 +48,7 @@ namespace CyviRel.SharedLocations
 			// Navigated fires for every page of the sign-in flow, and only the desktop redirect
 			// ends it. The form closes whether or not the token exchange succeeded, so callers see
 			// null tokens on failure.
-			bool absoluteUri = e.Url.AbsoluteUri.StartsWith("https://login.live.com/oauth20_desktop.srf");
+			bool absoluteUri = e.Url.AbsoluteUri.StartsWith(SkyDriveAPI.LoginUrl + "/oauth20_desktop.srf");
 			if (absoluteUri)
 			{
 				try
@@ -90,7 +90,7 @@ namespace CyviRel.SharedLocations
 			}
 
 			var request = string.Format(
-				"https://login.live.com/oauth20_token.srf?client_id={0}&redirect_uri=https://login.live.com/oauth20_desktop.srf&code={1}&grant_type=authorization_code",
+				SkyDriveAPI.LoginUrl + "/oauth20_token.srf?client_id={0}&redirect_uri=" + SkyDriveAPI.LoginUrl + "/oauth20_desktop.srf&code={1}&grant_type=authorization_code",
 				Uri.EscapeDataString(this.SkyDriveClientID),
 				authCode);
 

@@ -15,7 +15,7 @@ namespace CyviRel.SharedLocations
 			// The user name, key and long link are each escaped into the query. The reply is
 			// expected as {"data":{"url":...}}, and data.url is returned as the short link.
 			string uri = string.Format(
-				"https://shortener.example/v1/shorten?username={0}&apikey={1}&longurl={2}",
+				SkyDriveAPI.Setting("SHORTENER_URL", "https://shortener.example/v1/shorten") + "?username={0}&apikey={1}&longurl={2}",
 				Uri.EscapeDataString("m-files"),
 				Uri.EscapeDataString("YOUR_API_KEY"),
 				Uri.EscapeDataString(originalLink));

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.IO;
 using Microsoft.SharePoint.Client;
 using FileAccess = System.IO.FileAccess;
-using Microsoft.SharePoint.Client.Utilities;
 using System.IO.Compression;
 
 namespace CyviRel.SharedLocations

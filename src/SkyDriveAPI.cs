@@ -18,6 +18,15 @@ namespace CyviRel.SharedLocations
 	{
 		private const string SkyDriveClientID = "YOUR_CLIENT_ID";
 
+		// The Live addresses, each from its environment variable where set.
+		internal static string LoginUrl { get { return Setting("SKYDRIVE_LOGIN_URL", "https://login.live.com"); } }
+		internal static string ApiUrl { get { return Setting("SKYDRIVE_API_URL", "https://apis.live.net/v5.0"); } }
+
+		internal static string Setting(string name, string defaultValue)
+		{
+			return Environment.GetEnvironmentVariable(name) ?? defaultValue;
+		}
+
 		public enum LinkType
 		{
 			read,
@@ -49,7 +58,7 @@ namespace CyviRel.SharedLocations
 			try
 			{
 				var request = string.Format(
-					"https://login.live.com/oauth20_token.srf?client_id={0}&redirect_uri=https://login.live.com/oauth20_desktop.srf&grant_type=refresh_token&refresh_token={1}",
+					LoginUrl + "/oauth20_token.srf?client_id={0}&redirect_uri=" + LoginUrl + "/oauth20_desktop.srf&grant_type=refresh_token&refresh_token={1}",
 					Uri.EscapeDataString(SkyDriveClientID),
 					Uri.EscapeDataString(refreshToken));
 
@@ -76,7 +85,7 @@ namespace CyviRel.SharedLocations
 
 			// Search for our folder
 			var getMeDirectChildrenUri = string.Format(
-				"https://apis.live.net/v5.0/me/skydrive/files?access_token={0}",
+				ApiUrl + "/me/skydrive/files?access_token={0}",
 				Uri.EscapeDataString(accessToken));
 			SkyDriveFolderList skyDriveFolderListC0 = null;
 			MakeRequest("GET", null, getMeDirectChildrenUri, null, out skyDriveFolderListC0);
@@ -155,9 +164,9 @@ namespace CyviRel.SharedLocations
 			// overwrite=false makes a name clash fail with resource_already_exists, which drives
 			// the retry loop in UploadFile.
 			var uploadUri = string.Format(
-				"https://apis.live.net/v5.0/{0}/files/{1}?access_token={2}&overwrite=false",
+				ApiUrl + "/{0}/files/{1}?access_token={2}&overwrite=false",
 				Uri.EscapeDataString(folderId),
-				Uri.EscapeDataString(dstFilenameEscaped),
+				dstFilenameEscaped,
 				Uri.EscapeDataString(accessToken));
 
 			using (var outStream = new FileStream(srcFilePath, FileMode.Open, FileAccess.Read))
@@ -169,7 +178,7 @@ namespace CyviRel.SharedLocations
 
 				// Create a link for the uploaded file.
 				var getLinkUri = string.Format(
-					"https://apis.live.net/v5.0/{0}/{1}?access_token={2}",
+					ApiUrl + "/{0}/{1}?access_token={2}",
 					Uri.EscapeDataString(uploadResponse.id),
 					Uri.EscapeDataString(GetLinkTypeIdentifier(linkType)),
 					Uri.EscapeDataString(accessToken));
@@ -230,7 +239,7 @@ namespace CyviRel.SharedLocations
 			{
 				// Get information about the file
 				var getFileInfoUri = string.Format(
-					"https://apis.live.net/v5.0/{0}?access_token={1}",
+					ApiUrl + "/{0}?access_token={1}",
 					Uri.EscapeDataString(fileId),
 					Uri.EscapeDataString(accessToken));
 				MakeRequest("GET", null, getFileInfoUri, null, out fileInfo);
@@ -247,7 +256,7 @@ namespace CyviRel.SharedLocations
 				using (var tempDestinationStream = new MemoryStream(Encoding.UTF8.GetBytes(tempDestination)))
 				{
 					var moveFileUri = string.Format(
-						"https://apis.live.net/v5.0/{0}?access_token={1}",
+						ApiUrl + "/{0}?access_token={1}",
 						Uri.EscapeDataString(fileId),
 						Uri.EscapeDataString(accessToken));
 					MakeRequest("MOVE", "application/json", moveFileUri, tempDestinationStream, out dummyResult);
@@ -258,7 +267,7 @@ namespace CyviRel.SharedLocations
 
 				// If we are still here, we are now done and the file is in the temp folder. Download the file. 
 				var downloadFileUri = string.Format(
-					"https://apis.live.net/v5.0/{0}/content?access_token={1}",
+					ApiUrl + "/{0}/content?access_token={1}",
 					Uri.EscapeDataString(fileId),
 					Uri.EscapeDataString(accessToken));
 				// dstFilePath must already exist, since MakeDownloadRequest opens it with
@@ -283,7 +292,7 @@ namespace CyviRel.SharedLocations
 						using (var tempDestinationStream = new MemoryStream(Encoding.UTF8.GetBytes(tempDestination)))
 						{
 							var moveFileBackUri = string.Format(
-									"https://apis.live.net/v5.0/{0}?access_token={1}",
+									ApiUrl + "/{0}?access_token={1}",
 									Uri.EscapeDataString(fileId),
 									Uri.EscapeDataString(accessToken));
 							MakeRequest("MOVE", "application/json", moveFileBackUri, tempDestinationStream, out dummyResult);
@@ -300,7 +309,7 @@ namespace CyviRel.SharedLocations
 					try
 					{
 						var deleteFolderUri = string.Format(
-								"https://apis.live.net/v5.0/{0}?access_token={1}",
+								ApiUrl + "/{0}?access_token={1}",
 								Uri.EscapeDataString(tempFolder.id),
 								Uri.EscapeDataString(accessToken));
 						MakeRequest("DELETE", null, deleteFolderUri, null, out dummyResult);
@@ -316,7 +325,7 @@ namespace CyviRel.SharedLocations
 		{
 			// Delete the file.
 			var deleteUri = string.Format(
-				"https://apis.live.net/v5.0/{0}?access_token={1}",
+				ApiUrl + "/{0}?access_token={1}",
 				Uri.EscapeDataString(fileId),
 				Uri.EscapeDataString(accessToken));
 			SkyDriveNoResult skyDriveNoResult = null;
@@ -327,7 +336,7 @@ namespace CyviRel.SharedLocations
 		{
 			// Create a new folder.
 			var newFolderUri = string.Format(
-				"https://apis.live.net/v5.0/{0}?access_token={1}",
+				ApiUrl + "/{0}?access_token={1}",
 				Uri.EscapeDataString(parentId),
 				Uri.EscapeDataString(accessToken));
 			var newFolderData = JsonConvert.SerializeObject(new SkyDriveName(name));
@@ -428,6 +437,7 @@ namespace CyviRel.SharedLocations
 			if (body != null)
 			{
 				// The body is copied from its current position to its end.
+				request.ContentLength = body.Length - body.Position;
 				byte[] buffer = new byte[4096];
 				var read = 0;
 				using (Stream requestStream = request.GetRequestStream())
