@@ -7,11 +7,13 @@ namespace CyviRel.SharedLocations.Tests
         [Fact]
         public void EachShortLinkRedirectsToItsOwnLink()
         {
+            var standIn = StandIn.Server.BaseAddress;
             var locations = new SharedLocations();
             var first = locations.ShortenLink("http://example.org/a?b=c&d=e");
             var second = locations.ShortenLink("http://example.org/second");
 
             Assert.NotEqual(first, second);
+            Assert.StartsWith(standIn, first);
             Assert.Equal("http://example.org/a?b=c&d=e", (string)StandIn.Get(first));
             Assert.Equal("http://example.org/second", (string)StandIn.Get(second));
         }

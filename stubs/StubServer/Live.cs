@@ -130,7 +130,7 @@ namespace StubServer
             else if ((action == "shared_read_link" || action == "shared_edit_link") && method == "GET")
             {
                 var page = action == "shared_read_link" ? "view" : "edit";
-                Program.ReplyJson(context, 200, new { link = baseAddress + "redir.aspx?cid=" + Root + "&page=" + page + "&resid=" + item.id + "&parid=" + item.parent_id + "&authkey=" + Issue(new HashSet<string>()) });
+                Program.ReplyJson(context, 200, new { link = baseAddress + "redir.aspx?cid=" + Root + "&page=" + page + "&resid=" + item.id + "&parid=" + item.parent_id + "&authkey=" + Guid.NewGuid().ToString("N") });
             }
             else
             {
