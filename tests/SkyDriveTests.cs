@@ -41,7 +41,7 @@ namespace CyviRel.SharedLocations.Tests
             var readLink = link;
             Assert.False(cancelled);
             Assert.NotEqual(StandIn.Server.Live.RefreshToken, refreshToken);
-            Assert.NotNull(StandIn.Get("oauth20_token.srf?grant_type=refresh_token&refresh_token=" + refreshToken)["access_token"]);
+            Assert.NotNull(StandIn.AccessToken(refreshToken));
             var edit = Upload("second", "b.txt", forEditing: true);
 
             var id = (string)Folders().Single()["id"];
@@ -101,7 +101,7 @@ namespace CyviRel.SharedLocations.Tests
 
             Assert.Same(upload, await Task.WhenAny(upload, Task.Delay(30000)));
             Assert.False(cancelled);
-            Assert.NotNull(StandIn.Get("oauth20_token.srf?grant_type=refresh_token&refresh_token=" + refreshToken)["access_token"]);
+            Assert.NotNull(StandIn.AccessToken(refreshToken));
             Assert.Equal("signed in", File.ReadAllText(Download(await upload)));
         }
 

@@ -59,12 +59,19 @@ namespace CyviRel.SharedLocations.Tests
         }
 
         /// <summary>
+        /// The access token that the stand-in's sign-in trades refreshToken for; null if refused.
+        /// </summary>
+        public static string AccessToken(string refreshToken)
+        {
+            return (string)Get("oauth20_token.srf?grant_type=refresh_token&refresh_token=" + refreshToken)["access_token"];
+        }
+
+        /// <summary>
         /// A GET of the Live files API as the user who signed in before.
         /// </summary>
         public static JToken Live(string path)
         {
-            var token = Get("oauth20_token.srf?grant_type=refresh_token&refresh_token=" + Server.Live.RefreshToken)["access_token"];
-            return Get("v5.0/" + path + "?access_token=" + token);
+            return Get("v5.0/" + path + "?access_token=" + AccessToken(Server.Live.RefreshToken));
         }
     }
 }

@@ -68,6 +68,7 @@ namespace StubServer
             foreach (JObject action in JArray.Parse(Program.ReadBody(context)))
             {
                 var url = (string)action["url"];
+                var file = url == null ? null : LocalPath(url);
                 string error = null;
                 JToken result = null;
                 switch ((string)action["op"])
@@ -81,14 +82,14 @@ namespace StubServer
                         result = rootFolder;
                         break;
                     case "checkout":
-                        error = !File.Exists(LocalPath(url)) ? "File Not Found." : !checkedOut.Add(LocalPath(url)) ? "The file " + url + " is checked out." : null;
+                        error = !File.Exists(file) ? "File Not Found." : !checkedOut.Add(file) ? "The file " + url + " is checked out." : null;
                         break;
                     case "delete":
-                        error = File.Exists(LocalPath(url)) ? null : "File Not Found.";
+                        error = File.Exists(file) ? null : "File Not Found.";
                         if (error == null)
                         {
-                            File.Delete(LocalPath(url));
-                            checkedOut.Remove(LocalPath(url));
+                            File.Delete(file);
+                            checkedOut.Remove(file);
                         }
                         break;
                 }
