@@ -29,18 +29,10 @@ namespace CyviRel.SharedLocations
 
         private class ShortenedLink
         {
-            public ShortenedLink()
-            {
-
-			}
 			public Data data { get; set; }
 
             public class Data
             {
-                public Data()
-                {
-                    
-                }
                 public string url { get; set; }
             }
         }
