@@ -16,10 +16,10 @@ namespace CyviRel.SharedLocations
 		// Enable TLS 1.2 when only older protocols are configured.
 		static SharedLocations()
 		{
-			// 0 is SystemDefault and is left for the OS to choose. The flags compare as numbers:
+			// SystemDefault is left for the OS to choose. The flags compare as numbers:
 			// Tls12 is 3072, so Ssl3|Tls (240) is below it and gains Tls12, while a value holding
 			// only Tls13 is not below it and is left as is.
-			if ((int)ServicePointManager.SecurityProtocol != 0 && ServicePointManager.SecurityProtocol < SecurityProtocolType.Tls12)
+			if (ServicePointManager.SecurityProtocol != SecurityProtocolType.SystemDefault && ServicePointManager.SecurityProtocol < SecurityProtocolType.Tls12)
 			{
 				ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
 			}

@@ -418,9 +418,9 @@ namespace CyviRel.SharedLocations
 		internal static HttpWebResponse MakeRequest(string verb, string contentType, string uri, Stream body)
 		{
             // Unlike the static constructor, this tests the Tls12 bit itself, so Tls12 is added
-            // even when only Tls13 is set. 0 (SystemDefault) is left alone. The check runs before
+            // even when only Tls13 is set. SystemDefault is left alone. The check runs before
             // every request because the setting is process-wide.
-            if ((int)ServicePointManager.SecurityProtocol != 0 &&
+            if (ServicePointManager.SecurityProtocol != SecurityProtocolType.SystemDefault &&
                 (ServicePointManager.SecurityProtocol & SecurityProtocolType.Tls12) == 0)
             {
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
