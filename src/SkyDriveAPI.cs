@@ -87,12 +87,12 @@ namespace CyviRel.SharedLocations
 			var getMeDirectChildrenUri = string.Format(
 				ApiUrl + "/me/skydrive/files?access_token={0}",
 				Uri.EscapeDataString(accessToken));
-			SkyDriveFolderList skyDriveFolderListC0 = null;
-			MakeRequest("GET", null, getMeDirectChildrenUri, null, out skyDriveFolderListC0);
+			SkyDriveFolderList skyDriveFolderList = null;
+			MakeRequest("GET", null, getMeDirectChildrenUri, null, out skyDriveFolderList);
 
 			// Only the root of the drive is searched, and CompareTo makes the name match
 			// culture-sensitive and case-sensitive.
-			foreach (var skyDriveFileOrFolder in skyDriveFolderListC0.data)
+			foreach (var skyDriveFileOrFolder in skyDriveFolderList.data)
 			{
 				// We already have our folder. 
 				if (skyDriveFileOrFolder.name.CompareTo(dstFolderName) == 0 && skyDriveFileOrFolder.type == "folder")
