@@ -535,12 +535,12 @@ namespace CyviRel.SharedLocations
 
 		private class AuthenticationThreadParams
 		{
-			public AuthenticationThreadParams(IntPtr parentHwnd, string SkyDriveClientID)
+			public AuthenticationThreadParams(IntPtr parentHwnd, string skyDriveClientID)
 			{
 				this.ParentHwnd = parentHwnd;
 				this.AccessToken = null;
-				this.AccessToken = null;
-				this.SkyDriveClientID = SkyDriveClientID;
+				this.RefreshToken = null;
+				this.SkyDriveClientID = skyDriveClientID;
 			}
 
 			public IntPtr ParentHwnd { get; set; }
