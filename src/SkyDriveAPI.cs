@@ -555,18 +555,8 @@ namespace CyviRel.SharedLocations
 		/// </summary>
 		private NativeWindow GetWindowFromHwnd(IntPtr handle)
 		{
-			NativeWindow window = null;
-			try
-			{
-				var w = new NativeWindow();
-				w.AssignHandle(handle);
-				window = w;
-			}
-			finally
-			{
-				handle = System.IntPtr.Zero;
-			}
-
+			var window = new NativeWindow();
+			window.AssignHandle(handle);
 			return window;
 		}
 		#endregion Authentication
