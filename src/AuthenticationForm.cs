@@ -48,13 +48,11 @@ namespace CyviRel.SharedLocations
 			// Navigated fires for every page of the sign-in flow, and only the desktop redirect
 			// ends it. The form closes whether or not the token exchange succeeded, so callers see
 			// null tokens on failure.
-			bool absoluteUri = e.Url.AbsoluteUri.StartsWith(SkyDriveAPI.LoginUrl + "/oauth20_desktop.srf");
-			if (absoluteUri)
+			if (e.Url.AbsoluteUri.StartsWith(SkyDriveAPI.LoginUrl + "/oauth20_desktop.srf"))
 			{
 				try
 				{
-					Uri finalUri = e.Url;
-					this.AuthenticationCompleted(finalUri);
+					this.AuthenticationCompleted(e.Url);
 				}
 				catch (Exception exception)
 				{
